@@ -92,7 +92,7 @@ namespace FixRD
 				 // Path.Combine keeps newpath unchanged if it is already rooted; when newpath is
 				 // null the result is the documents folder itself.
 				 string MyDocsDir = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-				 newpath = Path.Combine(MyDocsDir, newpath);
+				 newpath = Path.Combine(MyDocsDir, newpath ?? "");
 			}
 
 			// print current argulment values (in verbose mode)

@@ -89,6 +89,9 @@ namespace FixRD.Tests
 
 			Assert.Equal(0, Run(Path.Combine(dir, "home"), "-dbfile", "nwind.mdb", "-newpath", "Samples", "-mydoc").Code);
 			Assert.Contains(Rewritten(Path.Combine(docs, "Samples")), File.ReadAllText(file));
+
+			Assert.Equal(0, Run(Path.Combine(dir, "home"), "-dbfile", "nwind.mdb", "-mydoc").Code);
+			Assert.Contains(Rewritten(docs), File.ReadAllText(file));
 		}
 
 		[Fact]
